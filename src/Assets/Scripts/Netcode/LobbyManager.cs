@@ -351,8 +351,9 @@ public class LobbyManager : NetworkBehaviour
             CurrentLobby.Leave();
             CurrentLobby = default;
         }
-        if (networkManager != null && networkManager.IsServer)
+        if (networkManager != null && (networkManager.IsServer || networkManager.IsClient))
         {
+            if (networkManager.IsServer) { LobbyPlayers.Clear(); }
             networkManager.Shutdown();
         }
         UIManager.Instance.ShowFindLobbyPanel();

@@ -15,6 +15,7 @@ public class SteamManager : MonoBehaviour
 
         Instance = this;
         DontDestroyOnLoad(gameObject);
+        SteamClient.Init(480, false);
     }
 
     void Update()
