@@ -41,7 +41,7 @@ namespace Unity.Netcode
             IsServer = IsClient = false;
         }
 
-        // Stand-in only: a remote client connects through the transport with that payload.
+        // Stand-in only: a remote client connects with that payload.
         public void ConnectRemoteClient(byte[] payload)
         {
             ulong clientId = nextClientId++;
@@ -102,7 +102,6 @@ namespace Unity.Netcode
         private void Changed() { OnListChanged?.Invoke(new NetworkListEvent<T>()); }
     }
 
-    // Nothing crosses a network here, so nothing is serialized.
     public interface IReaderWriter { }
     public interface INetworkSerializable { void NetworkSerialize<T>(BufferSerializer<T> serializer) where T : IReaderWriter; }
     public struct BufferSerializer<T> where T : IReaderWriter { public void SerializeValue<TValue>(ref TValue value) { } }

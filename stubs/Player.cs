@@ -1,8 +1,9 @@
-// Stand-in for the Unity player: builds LobbyScene as its scene file holds it and loads it, then turns each line
-// typed on standard input into a click (or into what another Steam user does), runs a frame and prints the screen.
+// Stand-in for the Unity player: builds and loads LobbyScene, then turns each line typed on standard input into a
+// click (or what another Steam user does), runs a frame and prints the screen.
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using Netcode.Transports.Facepunch;
 using Steamworks;
 using TMPro;
@@ -66,9 +67,9 @@ public static class Player
                     case "click": lobbyButtons[int.Parse(words[1]) - 1].GetComponent<Button>().onClick.Invoke(); break;
                     case "team": lobbyManager.RequestTeamSwitch(); break;
                     case "leave": lobbyManager.LeaveLobby(); break;
-                    case "friend": HostFriendLobby(words[1], words[2], words[3]); break;
+                    case "friend": HostFriendLobby(words[1], words[2]); break;
                     case "invite": SteamFriends.JoinGame(new Friend(SteamClient.User(words[1]))); break;
-                    case "connect": networkManager.ConnectRemoteClient(words[1] == "" ? new byte[0] : BitConverter.GetBytes(SteamClient.User(words[1]).Value)); break;
+                    case "connect": networkManager.ConnectRemoteClient(words[1] == "" ? new byte[0] : BitConverter.GetBytes(SteamClient.User(words[1]).Value).Concat(Encoding.UTF8.GetBytes(words[2])).ToArray()); break;
                     case "drop": networkManager.DisconnectClient(ulong.Parse(words[1])); break;
                     default: throw new FormatException();
                 }
@@ -94,15 +95,14 @@ public static class Player
         Send(scene, "OnApplicationQuit");
     }
 
-    // A friend playing this game hosts a lobby, its data set as another copy of this game sets them.
-    private static void HostFriendLobby(string name, string lobbyCode, string password)
+    // A friend hosts a lobby, its data set as this game sets them.
+    private static void HostFriendLobby(string name, string lobbyCode)
     {
         SteamId friendId = SteamClient.User(name);
         SteamFriends.AddFriend(friendId);
         Steamworks.Data.Lobby lobby = SteamMatchmaking.CreateLobby(friendId);
         lobby.SetData("HostAddress", friendId.ToString());
         lobby.SetData("LobbyCode", lobbyCode);
-        lobby.SetData("LobbyPassword", password);
         lobby.SetPublic();
         lobby.SetJoinable(true);
         Console.WriteLine($"{name} ({friendId}) hosts lobby {lobbyCode}");

@@ -36,7 +36,7 @@ namespace Steamworks
         }
 
         public static void RunCallbacks() { while (Callbacks.Count > 0) { Callbacks.Dequeue()(); } }
-        public static void Shutdown() { IsValid = false; Callbacks.Clear(); }
+        public static void Shutdown() { IsValid = false; }
 
         // Stand-in only: the Steam user of that name, made on first use.
         public static SteamId User(string name)
@@ -56,6 +56,7 @@ namespace Steamworks
         public Friend(SteamId steamid) { Id = steamid; }
         public string Name => SteamClient.NameOf(Id);
         public bool IsPlayingThisGame => GameInfo.HasValue;
+        public bool IsFriend => SteamFriends.Friends.Contains(Id);
 
         // A user plays this game while in one of its lobbies.
         public FriendGameInfo? GameInfo
@@ -73,10 +74,10 @@ namespace Steamworks
 
     public static class SteamFriends
     {
-        private static readonly List<SteamId> friends = new();
+        internal static readonly List<SteamId> Friends = new();
         public static event Action<Lobby, SteamId> OnGameLobbyJoinRequested;
 
-        public static IEnumerable<Friend> GetFriends() { return friends.Select(id => new Friend(id)); }
+        public static IEnumerable<Friend> GetFriends() { return Friends.Select(id => new Friend(id)); }
 
         public static Task<Image?> GetLargeAvatarAsync(SteamId steamId)
         {
@@ -85,7 +86,7 @@ namespace Steamworks
         }
 
         // Stand-in only.
-        public static void AddFriend(SteamId steamId) { friends.Add(steamId); }
+        public static void AddFriend(SteamId steamId) { Friends.Add(steamId); }
 
         // Stand-in only: "Join Game" on that friend in the Steam overlay.
         public static void JoinGame(Friend friend)
@@ -106,7 +107,7 @@ namespace Steamworks
         internal static readonly Dictionary<ulong, Room> Lobbies = new();
         public static event Action<Result, Lobby> OnLobbyCreated;
         public static event Action<Lobby> OnLobbyEntered;
-        public static LobbyQuery LobbyList => new LobbyQuery();
+        public static LobbyQuery LobbyList => new();
 
         public static Task<Lobby?> CreateLobbyAsync(int maxMembers = 2)
         {

@@ -10,7 +10,7 @@ namespace UnityEngine
 
     public class Object
     {
-        // Copies a prefab and its components; the copy is active, as an instance of a prefab asset is.
+        // Copies a prefab; the copy is active, as an instance of a prefab asset is.
         public static GameObject Instantiate(GameObject original)
         {
             GameObject copy = new GameObject();
@@ -57,7 +57,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
 
-        // Calls the method of that name, private ones too, if the component has it.
         public void SendMessage(string methodName)
         {
             GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(this, null);
@@ -80,12 +79,10 @@ namespace UnityEngine
         public int width, height;
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; }
 
-        // Nothing is drawn, so the pixels are not kept.
         public void LoadRawTextureData(byte[] data) { }
         public void Apply() { }
     }
 
-    // Nothing is drawn, so the rectangle is not kept.
     public struct Rect { public Rect(float x, float y, float width, float height) { } }
 }
 

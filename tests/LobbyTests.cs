@@ -22,7 +22,6 @@ public class LobbyTests
         return (output, output.Split('\n').Where(line => line.StartsWith("== ")).ToArray());
     }
 
-    // The client screen of a player in the lobby of the friend who hosts it.
     private static string InFriendsLobby(string output, string friend, string info)
     {
         return $"== in lobby: {info} | net: client of {Regex.Match(output, $@"{friend} \((\d+)\) hosts").Groups[1].Value}";
@@ -35,34 +34,35 @@ public class LobbyTests
     }
 
     [Fact]
-    public void JoiningByCodeNeedsAKnownCodeAndItsPassword()
+    public void JoiningByCodeNeedsAKnownCode()
     {
-        var (output, screens) = Play("friend bob ABCDEF secret", "join ABCDEF wrong", "join ZZZZZZ secret", "join ABCDEF secret");
-        Assert.Equal(new[] { FindLobby, FindLobby, InFriendsLobby(output, "bob", "Code: ABCDEF Password: secret") }, screens[1..]);
+        var (output, screens) = Play("friend bob ABCDEF", "join ZZZZZZ secret", "join ABCDEF secret");
+        Assert.Equal(new[] { FindLobby, InFriendsLobby(output, "bob", "Code: ABCDEF Password: secret") }, screens[1..]);
     }
 
     [Fact]
     public void AFriendsLobbyIsJoinedFromTheRefreshedList()
     {
-        var (output, screens) = Play("friend bob ABCDEF secret", "friend carol QWERTY hidden", "refresh", "click 2");
+        var (output, screens) = Play("friend bob ABCDEF", "friend carol QWERTY", "refresh", "click 2");
         Assert.Equal("== find lobby | lobby 1: ABCDEF | lobby 2: QWERTY | net: off", screens[2]);
-        Assert.Equal(InFriendsLobby(output, "carol", "Code: QWERTY Password: hidden"), screens[3]);
+        Assert.Equal(InFriendsLobby(output, "carol", "Code: QWERTY Password: "), screens[3]);
     }
 
     [Fact]
     public void JoinGameOnAFriendEntersTheFriendsLobby()
     {
-        var (output, screens) = Play("friend bob ABCDEF secret", "invite bob");
-        Assert.Equal(InFriendsLobby(output, "bob", "Code: ABCDEF Password: secret"), screens[1]);
+        var (output, screens) = Play("friend bob ABCDEF", "invite bob");
+        Assert.Equal(InFriendsLobby(output, "bob", "Code: ABCDEF Password: "), screens[1]);
     }
 
     [Fact]
-    public void ConnectingPlayersNeedTheirSteamIdAndLoseTheirCardWhenTheyDrop()
+    public void ConnectingPlayersNeedTheirSteamIdAndPasswordOrFriendshipAndLoseTheirCardWhenTheyDrop()
     {
-        string[] screens = Play("create secret", "connect bob", "connect", "drop 1").Screens;
-        Assert.EndsWith($" | {User} * 184x184 Red | bob 184x184 Red | net: host", screens[1]);
-        Assert.Equal(screens[1], screens[2]);
-        Assert.Equal(screens[0], screens[3]);
+        string[] screens = Play("create secret", "connect bob wrong", "connect bob secret", "connect", "friend carol QWERTY", "connect carol", "drop 2").Screens;
+        Assert.Equal(screens[0], screens[1]);
+        Assert.EndsWith($" | {User} * 184x184 Red | bob 184x184 Red | net: host", screens[2]);
+        Assert.Equal(screens[2], screens[3]);
+        Assert.Equal(screens[0].Replace(" | net", " | carol 184x184 Red | net"), screens[6]);
     }
 
     [Fact]
@@ -83,7 +83,7 @@ public class LobbyTests
     [Fact]
     public void AClientWhoLeftJoinsAgain()
     {
-        var (output, screens) = Play("friend bob ABCDEF secret", "join ABCDEF secret", "leave", "join ABCDEF secret");
+        var (output, screens) = Play("friend bob ABCDEF", "join ABCDEF secret", "leave", "join ABCDEF secret");
         Assert.Equal(FindLobby, screens[2]);
         Assert.Equal(InFriendsLobby(output, "bob", "Code: ABCDEF Password: secret"), screens[3]);
     }
@@ -91,6 +91,6 @@ public class LobbyTests
     [Fact]
     public void AClientIsSentBackWhenTheHostGoesAway()
     {
-        Assert.Equal(FindLobby, Play("friend bob ABCDEF secret", "join ABCDEF secret", "drop 0").Screens[2]);
+        Assert.Equal(FindLobby, Play("friend bob ABCDEF", "join ABCDEF secret", "drop 0").Screens[2]);
     }
 }

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Random = System.Random;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 public class LobbyManager : NetworkBehaviour
@@ -24,6 +25,7 @@ public class LobbyManager : NetworkBehaviour
     private const string HostAddressKey = "HostAddress";
     private const string LobbyCodeKey = "LobbyCode";
     private const string LobbyPasswordKey = "LobbyPassword";
+    private string lobbyPassword; // Not in the lobby's data, which anyone reads.
 
     void Awake()
     {
@@ -125,6 +127,14 @@ public class LobbyManager : NetworkBehaviour
             }
             
             clientSteamId = BitConverter.ToUInt64(payload, 0);
+            // The password follows the Steam ID; the host's friends may come without it.
+            if (Encoding.UTF8.GetString(payload, sizeof(ulong), payload.Length - sizeof(ulong)) != lobbyPassword && !new Friend(clientSteamId).IsFriend)
+            {
+                response.Approved = false;
+                response.Reason = "Incorrect password.";
+                Debug.LogError("ApprovalCheck: Rejected connection due to incorrect password.");
+                return;
+            }
             Debug.Log($"ApprovalCheck: Approving REMOTE CLIENT {request.ClientNetworkId} connection.");
         }
 
@@ -240,6 +250,7 @@ public class LobbyManager : NetworkBehaviour
     
     public async void JoinLobby(Lobby lobby)
     {
+        lobbyPassword = "";
         try
         {
             RoomEnter joinResult = await lobby.Join();
@@ -266,15 +277,8 @@ public class LobbyManager : NetworkBehaviour
             Debug.Log($"STEP 2: SUCCESS. Found {lobbies.Length} lobby/lobbies.");
 
             Lobby lobbyToJoin = lobbies[0];
-            string lobbyPassword = lobbyToJoin.GetData(LobbyPasswordKey);
-            Debug.Log("STEP 3: Validating password.");
-            
-            if (lobbyPassword != password)
-            {
-                Debug.LogError("STEP 4: FAILED. Incorrect password!");
-                return;
-            }
-            Debug.Log("STEP 4: SUCCESS. Password is correct.");
+            lobbyPassword = password;
+            Debug.Log("STEP 3-4: The host checks the password.");
 
             Debug.Log($"STEP 5: Attempting to join Steam lobby {lobbyToJoin.Id}...");
             RoomEnter joinResult = await lobbyToJoin.Join();
@@ -304,7 +308,7 @@ public class LobbyManager : NetworkBehaviour
         // Use the local variable to set the data on the Steam lobby.
         lobby.SetData(HostAddressKey, SteamClient.SteamId.ToString());
         lobby.SetData(LobbyCodeKey, localLobbyCode); // Use localLobbyCode here.
-        lobby.SetData(LobbyPasswordKey, password);
+        lobbyPassword = password;
 
         lobby.SetPublic();
         lobby.SetJoinable(true);
@@ -320,7 +324,7 @@ public class LobbyManager : NetworkBehaviour
     }
     
     private void OnLobbyCreated(Result result, Lobby lobby) {}
-    private async void OnGameLobbyJoinRequested(Lobby lobby, SteamId friendSteamId) { await lobby.Join(); }
+    private async void OnGameLobbyJoinRequested(Lobby lobby, SteamId friendSteamId) { lobbyPassword = ""; await lobby.Join(); }
     private void OnLobbyEntered(Lobby lobby)
     {
         CurrentLobby = lobby;
@@ -328,7 +332,6 @@ public class LobbyManager : NetworkBehaviour
         UIManager.Instance.ShowInLobbyPanel();
         
         string lobbyCode = lobby.GetData(LobbyCodeKey);
-        string lobbyPassword = lobby.GetData(LobbyPasswordKey);
         UIManager.Instance.UpdateLobbyInfoText(lobbyCode, lobbyPassword);
 
         if (!networkManager.IsHost)
@@ -336,8 +339,8 @@ public class LobbyManager : NetworkBehaviour
             var transport = networkManager.GetComponent<FacepunchTransport>();
             transport.targetSteamId = ulong.Parse(lobby.GetData(HostAddressKey));
             
-            // Client still packs its own ID to be sent in the payload.
-            networkManager.NetworkConfig.ConnectionData = BitConverter.GetBytes(SteamClient.SteamId);
+            // Client still packs its own ID to be sent in the payload, then the lobby's password.
+            networkManager.NetworkConfig.ConnectionData = BitConverter.GetBytes(SteamClient.SteamId).Concat(Encoding.UTF8.GetBytes(lobbyPassword)).ToArray();
             
             networkManager.StartClient();
         }
