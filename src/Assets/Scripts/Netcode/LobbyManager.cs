@@ -302,23 +302,20 @@ public class LobbyManager : NetworkBehaviour
     {
         CurrentLobby = lobby;
 
-        // Generate the code and store it locally for this method's scope.
-        string localLobbyCode = GenerateLobbyCode();
+        string lobbyCode = GenerateLobbyCode();
 
-        // Use the local variable to set the data on the Steam lobby.
         lobby.SetData(HostAddressKey, SteamClient.SteamId.ToString());
-        lobby.SetData(LobbyCodeKey, localLobbyCode); // Use localLobbyCode here.
+        lobby.SetData(LobbyCodeKey, lobbyCode);
         lobbyPassword = password;
 
         lobby.SetPublic();
         lobby.SetJoinable(true);
 
-        Debug.Log($"Lobby {lobby.Id} created with code {localLobbyCode}!");
+        Debug.Log($"Lobby {lobby.Id} created with code {lobbyCode}!");
 
         UIManager.Instance.ShowInLobbyPanel();
         
-        // Use the local variable for the UI update.
-        UIManager.Instance.UpdateLobbyInfoText(localLobbyCode, password);
+        UIManager.Instance.UpdateLobbyInfoText(lobbyCode, password);
 
         networkManager.StartHost();
     }
@@ -339,7 +336,7 @@ public class LobbyManager : NetworkBehaviour
             var transport = networkManager.GetComponent<FacepunchTransport>();
             transport.targetSteamId = ulong.Parse(lobby.GetData(HostAddressKey));
             
-            // Client still packs its own ID to be sent in the payload, then the lobby's password.
+            // The client packs its own ID into the payload, then the lobby's password.
             networkManager.NetworkConfig.ConnectionData = BitConverter.GetBytes(SteamClient.SteamId).Concat(Encoding.UTF8.GetBytes(lobbyPassword)).ToArray();
             
             networkManager.StartClient();
