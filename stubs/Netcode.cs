@@ -17,6 +17,7 @@ namespace Unity.Netcode
         public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
         public event Action<ulong> OnClientConnectedCallback, OnClientDisconnectCallback;
         public NetworkConfig NetworkConfig = new();
+        public const ulong ServerClientId = 0;
         public ulong LocalClientId => 0;
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }

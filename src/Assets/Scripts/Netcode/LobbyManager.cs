@@ -169,7 +169,7 @@ public class LobbyManager : NetworkBehaviour
             }
         }
 
-        if (clientId == 0) // Host's client ID is 0
+        if (clientId == NetworkManager.ServerClientId)
         {
             Debug.Log("Host disconnected or lobby is empty. Shutting down.");
             ShutdownLobby();

@@ -53,7 +53,7 @@ public class UIManager : MonoBehaviour
         for (int i = 0; i < players.Count; i++)
         {
             playerCards[i].gameObject.SetActive(true);
-            playerCards[i].UpdateDisplay(players[i], players[i].ClientId == 0); // Host's client ID is 0
+            playerCards[i].UpdateDisplay(players[i], players[i].ClientId == NetworkManager.ServerClientId);
         }
     }
 
