@@ -24,7 +24,6 @@ public class LobbyManager : NetworkBehaviour
     
     private const string HostAddressKey = "HostAddress";
     private const string LobbyCodeKey = "LobbyCode";
-    private const string LobbyPasswordKey = "LobbyPassword";
     private string lobbyPassword; // Not in the lobby's data, which anyone reads.
 
     void Awake()
